@@ -151,7 +151,7 @@ namespace GarnoRio.Ipc
                 PipeOptions.Asynchronous,
                 4096,
                 4096,
-                CreatePipeSecurity());
+                Environment.OSVersion.Platform == PlatformID.Win32NT ? CreatePipeSecurity() : null);
         }
 
         private static PipeSecurity CreatePipeSecurity()
