@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.ServiceProcess;
+using System.Threading;
 using GarnoRio.Ipc;
 
 namespace GarnoRio.Service
@@ -13,10 +14,21 @@ namespace GarnoRio.Service
     {
         private const string EventSource = "GarnoRio";
 
+        /// <summary>Pause before each redial of a dropped tunnel.</summary>
+        private const int RedialPauseMilliseconds = 2000;
+
         private readonly object _sync = new object();
         private VpnEngine _engine;
         private PipeServer _server;
         private string _state = VpnStates.Disconnected;
+
+        /// <summary>Credentials and choice of the last Connect, kept for redialing.</summary>
+        private string _username;
+        private string _password;
+        private bool _autoReconnect;
+
+        /// <summary>Bumped whenever the tunnel takes a new course: a dial loop of an older attempt stops.</summary>
+        private int _attempt;
 
         public VpnService()
         {
@@ -41,6 +53,7 @@ namespace GarnoRio.Service
             try
             {
                 SelfHeal.EnsureEntry();
+                WriteEntrySettings(MachineConfigStore.Load());
             }
             catch (Exception ex)
             {
@@ -48,6 +61,7 @@ namespace GarnoRio.Service
             }
 
             _engine = new VpnEngine();
+            _engine.ConnectionChanged += OnConnectionChanged;
             _engine.Start();
             _state = _engine.IsConnected() ? VpnStates.Connected : VpnStates.Disconnected;
 
@@ -58,10 +72,9 @@ namespace GarnoRio.Service
 
         protected override void OnStop()
         {
+            lock (_sync) _attempt++;
             if (_server != null) _server.Dispose();
             if (_engine != null) _engine.Dispose();
-            _server = null;
-            _engine = null;
             Log("Service stopped.", EventLogEntryType.Information);
         }
 
@@ -72,9 +85,174 @@ namespace GarnoRio.Service
             {
                 case IpcCommands.GetStatus:
                     lock (_sync) return IpcMessage.Status(_state);
+                case IpcCommands.Connect:
+                    Connect(request);
+                    return null;
+                case IpcCommands.Disconnect:
+                    Disconnect();
+                    return null;
+                case IpcCommands.GetConfig:
+                    return ConfigMessage(MachineConfigStore.Load());
+                case IpcCommands.SetConfig:
+                    return SetConfig(request, client);
                 default:
                     return IpcMessage.Error("Unknown command: " + request.Command);
             }
+        }
+
+        private void Connect(IpcRequest request)
+        {
+            int attempt;
+            lock (_sync)
+            {
+                _username = request.Username;
+                _password = request.Password;
+                _autoReconnect = request.AutoReconnect;
+                attempt = ++_attempt;
+            }
+            SetState(VpnStates.Connecting);
+            StartDialing(attempt, false);
+        }
+
+        private void StartDialing(int attempt, bool redial)
+        {
+            new Thread(() => Dial(attempt, redial)) { IsBackground = true, Name = "RALNONO-Dial" }.Start();
+        }
+
+        /// <summary>
+        /// Dials with the kept credentials, then applies the networking. A first dial that fails
+        /// gives Failed; a redial pauses and tries again until it connects or a newer attempt starts.
+        /// </summary>
+        private void Dial(int attempt, bool redial)
+        {
+            while (true)
+            {
+                if (redial) Thread.Sleep(RedialPauseMilliseconds);
+                string username, password;
+                lock (_sync)
+                {
+                    if (attempt != _attempt) return;
+                    username = _username;
+                    password = _password;
+                }
+                try
+                {
+                    _engine.Connect(username, password);
+                    SelfHeal.ApplyNetworking(MachineConfigStore.Load());
+                    SetState(VpnStates.Connected);
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    Log("VPN dial failed: " + ex.Message, EventLogEntryType.Error);
+                    if (!redial)
+                    {
+                        SetState(VpnStates.Failed, ex.Message);
+                        return;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The tunnel came up (ours or another process's dial) or went down. A drop while
+        /// Connected that no Disconnect caused is redialed with AutoReconnect, else cleaned up.
+        /// </summary>
+        private void OnConnectionChanged(object sender, bool connected)
+        {
+            int attempt;
+            bool redial;
+            lock (_sync)
+            {
+                if (connected)
+                {
+                    // A dial of ours in flight reports for itself.
+                    if (_state == VpnStates.Connected || _state == VpnStates.Connecting || _state == VpnStates.Reconnecting) return;
+                }
+                else if (_state != VpnStates.Connected)
+                {
+                    return;
+                }
+                redial = _autoReconnect;
+                attempt = ++_attempt;
+            }
+
+            if (connected)
+            {
+                SetState(VpnStates.Connected);
+            }
+            else if (redial)
+            {
+                Log("VPN tunnel dropped; redialing.", EventLogEntryType.Warning);
+                SetState(VpnStates.Reconnecting);
+                StartDialing(attempt, true);
+            }
+            else
+            {
+                Log("VPN tunnel dropped.", EventLogEntryType.Warning);
+                SelfHeal.RemoveNetworking(MachineConfigStore.Load());
+                SetState(VpnStates.Disconnected);
+            }
+        }
+
+        private void Disconnect()
+        {
+            lock (_sync)
+            {
+                // From here on the tunnel going down is this Disconnect, not a drop.
+                _attempt++;
+                _state = VpnStates.Disconnected;
+            }
+            _engine.Disconnect();
+            SelfHeal.RemoveNetworking(MachineConfigStore.Load());
+            SetState(VpnStates.Disconnected);
+        }
+
+        private IpcMessage SetConfig(IpcRequest request, IClientPrincipal client)
+        {
+            if (!client.IsAdministrator())
+            {
+                return IpcMessage.Error("Administrator rights are needed to change the VPN configuration.");
+            }
+
+            MachineConfig old = MachineConfigStore.Load();
+            var config = new MachineConfig
+            {
+                RouteCidr = request.RouteCidr,
+                DnsServer = request.DnsServer,
+                DnsSuffix = request.DnsSuffix,
+                UseWindowsCredentialsForResources = request.UseWindowsCredentialsForResources
+            };
+            MachineConfigStore.Save(config);
+            WriteEntrySettings(config);
+            if (_engine.IsConnected())
+            {
+                SelfHeal.RemoveNetworking(old);
+                SelfHeal.ApplyNetworking(config);
+            }
+            _server.Broadcast(ConfigMessage(config));
+            Log("VPN configuration changed.", EventLogEntryType.Information);
+            return null;
+        }
+
+        /// <summary>Writes the configuration's credential and DNS settings into the phonebook entry.</summary>
+        private static void WriteEntrySettings(MachineConfig config)
+        {
+            VpnEntryManager.SetUseRasCredentials(config.UseWindowsCredentialsForResources);
+            VpnEntryManager.SetConnectionDnsSuffix(config.DnsSuffix);
+            VpnEntryManager.SetConnectionDnsAddress(config.DnsServer);
+        }
+
+        private static IpcMessage ConfigMessage(MachineConfig config)
+        {
+            return IpcMessage.Config(config.RouteCidr, config.DnsServer, config.DnsSuffix, config.UseWindowsCredentialsForResources);
+        }
+
+        /// <summary>Records the new state and tells every client.</summary>
+        private void SetState(string state, string detail = null)
+        {
+            lock (_sync) _state = state;
+            _server.Broadcast(IpcMessage.Status(state, detail));
         }
     }
 }

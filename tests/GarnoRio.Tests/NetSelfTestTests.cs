@@ -7,8 +7,6 @@ namespace GarnoRio.Tests
 {
     public class NetSelfTestTests
     {
-        private const string RuleKey = @"SYSTEM\CurrentControlSet\Services\Dnscache\Parameters\DnsPolicyConfig\{A05C9E11-7C3A-4D2B-9F6E-AC5C1D0F0001}";
-
         /// <summary>Runs GarnoRio.exe with the argument as a console would; returns its exit code and output.</summary>
         private static int Run(string argument, out string output)
         {
@@ -34,7 +32,7 @@ namespace GarnoRio.Tests
 
             Assert.Equal(0, Run("--selftest-net", out output));
             Assert.Contains("Route added: 10.101.97.0/24", output);
-            using (RegistryKey rule = Registry.LocalMachine.OpenSubKey(RuleKey))
+            using (RegistryKey rule = Registry.LocalMachine.OpenSubKey(RunningService.NrptRuleKey))
             {
                 Assert.Equal(new[] { ".ralnono.test" }, rule.GetValue("Name"));
             }
@@ -42,7 +40,7 @@ namespace GarnoRio.Tests
             Assert.Equal(0, Run("--selftest-net-clean", out output));
             Assert.Contains("Route removed: 10.101.97.0/24", output);
             Assert.Contains("NRPT rule removed.", output);
-            Assert.Null(Registry.LocalMachine.OpenSubKey(RuleKey));
+            Assert.Null(Registry.LocalMachine.OpenSubKey(RunningService.NrptRuleKey));
 
             Run("--selftest-net-clean", out output);
             Assert.Contains("Route removal failed for 10.101.97.0/24", output);

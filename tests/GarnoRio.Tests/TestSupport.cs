@@ -17,6 +17,8 @@ namespace GarnoRio.Tests
     /// </summary>
     internal sealed class RunningService : IDisposable
     {
+        public const string NrptRuleKey = @"SYSTEM\CurrentControlSet\Services\Dnscache\Parameters\DnsPolicyConfig\{A05C9E11-7C3A-4D2B-9F6E-AC5C1D0F0001}";
+
         public static readonly string StandIns = Path.Combine(Path.GetTempPath(), "garnorio-standins");
 
         public readonly VpnService Service = new VpnService();
