@@ -160,28 +160,25 @@ namespace GarnoRio.Service
         /// </summary>
         private void OnConnectionChanged(object sender, bool connected)
         {
+            if (connected)
+            {
+                // A dial of ours in flight reports for itself.
+                bool idle;
+                lock (_sync) idle = _state == VpnStates.Disconnected || _state == VpnStates.Failed;
+                if (idle) SetState(VpnStates.Connected);
+                return;
+            }
+
             int attempt;
             bool redial;
             lock (_sync)
             {
-                if (connected)
-                {
-                    // A dial of ours in flight reports for itself.
-                    if (_state == VpnStates.Connected || _state == VpnStates.Connecting || _state == VpnStates.Reconnecting) return;
-                }
-                else if (_state != VpnStates.Connected)
-                {
-                    return;
-                }
+                if (_state != VpnStates.Connected) return;
                 redial = _autoReconnect;
                 attempt = ++_attempt;
             }
 
-            if (connected)
-            {
-                SetState(VpnStates.Connected);
-            }
-            else if (redial)
+            if (redial)
             {
                 Log("VPN tunnel dropped; redialing.", EventLogEntryType.Warning);
                 SetState(VpnStates.Reconnecting);
