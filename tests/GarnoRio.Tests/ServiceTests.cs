@@ -25,6 +25,14 @@ namespace GarnoRio.Tests
             Assert.Equal(state, message.State);
         }
 
+        /// <summary>Connects through the pipe and waits for Connecting, then Connected.</summary>
+        private static void Connect(Client client, bool autoReconnect)
+        {
+            client.Pipe.RequestConnect("alice", "secret", autoReconnect);
+            AssertState(VpnStates.Connecting, client.Next());
+            AssertState(VpnStates.Connected, client.Next());
+        }
+
         /// <summary>Drops the tunnel once the stand-in's watcher, which looks a few times a second, has seen it.</summary>
         private static void DropTunnel()
         {
@@ -52,9 +60,7 @@ namespace GarnoRio.Tests
             using (var client = new Client())
             {
                 MachineConfigStore.Save(new MachineConfig { RouteCidr = "10.101.97.0/24", DnsServer = "10.101.97.1", DnsSuffix = "ralnono.test" });
-                client.Pipe.RequestConnect("alice", "secret", false);
-                AssertState(VpnStates.Connecting, client.Next());
-                AssertState(VpnStates.Connected, client.Next());
+                Connect(client, false);
                 Assert.NotNull(Registry.LocalMachine.OpenSubKey(RunningService.NrptRuleKey));
 
                 client.Pipe.RequestStatus();
@@ -73,17 +79,13 @@ namespace GarnoRio.Tests
             using (new RunningService())
             using (var client = new Client())
             {
-                client.Pipe.RequestConnect("alice", "secret", true);
-                AssertState(VpnStates.Connecting, client.Next());
-                AssertState(VpnStates.Connected, client.Next());
+                Connect(client, true);
                 DropTunnel();
                 AssertState(VpnStates.Reconnecting, client.Next());
                 AssertState(VpnStates.Connected, client.Next());
                 Assert.True(File.Exists(Tunnel));
 
-                client.Pipe.RequestConnect("alice", "secret", false);
-                AssertState(VpnStates.Connecting, client.Next());
-                AssertState(VpnStates.Connected, client.Next());
+                Connect(client, false);
                 DropTunnel();
                 AssertState(VpnStates.Disconnected, client.Next());
             }
