@@ -106,6 +106,9 @@ namespace GarnoRio.Ipc
         /// <summary>UTF-8 without BOM.</summary>
         internal static readonly Encoding Utf8 = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
 
+        /// <summary>Longest line read; a peer that sends more without a newline is cut off.</summary>
+        internal const int MaxLineBytes = 64 * 1024;
+
         /// <summary>Serializes <paramref name="message"/> as one newline-terminated JSON line.</summary>
         public static void Write<T>(Stream stream, T message) where T : class
         {
@@ -123,7 +126,8 @@ namespace GarnoRio.Ipc
 
         /// <summary>
         /// Reads one newline-terminated JSON line, or returns null when nothing is pending
-        /// (peer closed / pipe disconnected, or an empty line).
+        /// (peer closed / pipe disconnected, or an empty line). Throws InvalidDataException
+        /// for a line longer than <see cref="MaxLineBytes"/>.
         /// </summary>
         public static T Read<T>(Stream stream) where T : class
         {
@@ -133,6 +137,7 @@ namespace GarnoRio.Ipc
                 while ((b = stream.ReadByte()) != -1)
                 {
                     if (b == '\n') break;
+                    if (line.Length == MaxLineBytes) throw new InvalidDataException("A message is longer than " + MaxLineBytes + " bytes.");
                     line.WriteByte((byte)b);
                 }
 

@@ -158,12 +158,13 @@ namespace GarnoRio.Ipc
         {
             var security = new PipeSecurity();
 
-            // Clients get read/write and attribute access, not full control.
+            // Clients get read/write and attribute access, not full control, nor the right
+            // to create instances of the pipe that would serve other clients.
             const PipeAccessRights clientAccess =
                 PipeAccessRights.ReadData | PipeAccessRights.WriteData
                 | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes
                 | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes
-                | PipeAccessRights.CreateNewInstance | PipeAccessRights.ReadPermissions;
+                | PipeAccessRights.ReadPermissions;
 
             // Any signed-in user can connect; administrator checks on the caller's token
             // (ClientConnection.IsAdministrator) are made separately.

@@ -122,6 +122,7 @@ namespace GarnoRio.Service
         /// <summary>
         /// Dials with the kept credentials, then applies the networking. A first dial that fails
         /// gives Failed; a redial pauses and tries again until it connects or a newer attempt starts.
+        /// A dial that a newer attempt overtook reports nothing, and a Disconnect hangs up its tunnel.
         /// </summary>
         private void Dial(int attempt, bool redial)
         {
@@ -139,7 +140,22 @@ namespace GarnoRio.Service
                 {
                     _engine.Connect(username, password);
                     SelfHeal.ApplyNetworking(MachineConfigStore.Load());
-                    SetState(VpnStates.Connected);
+                    bool current, idle;
+                    lock (_sync)
+                    {
+                        current = attempt == _attempt;
+                        idle = _state == VpnStates.Disconnected || _state == VpnStates.Failed;
+                    }
+                    if (current)
+                    {
+                        SetState(VpnStates.Connected);
+                    }
+                    else if (idle)
+                    {
+                        // A Disconnect came while dialing: hang up, and take back the networking applied since.
+                        _engine.Disconnect();
+                        SelfHeal.RemoveNetworking(MachineConfigStore.Load());
+                    }
                     return;
                 }
                 catch (Exception ex)
@@ -147,7 +163,9 @@ namespace GarnoRio.Service
                     Log("VPN dial failed: " + ex.Message, EventLogEntryType.Error);
                     if (!redial)
                     {
-                        SetState(VpnStates.Failed, ex.Message);
+                        bool current;
+                        lock (_sync) current = attempt == _attempt;
+                        if (current) SetState(VpnStates.Failed, ex.Message);
                         return;
                     }
                 }

@@ -74,6 +74,22 @@ namespace GarnoRio.Tests
         }
 
         [Fact]
+        public void DisconnectDuringTheDialLeavesTheTunnelDown()
+        {
+            using (var running = new RunningService())
+            using (var client = new Client())
+            {
+                client.Pipe.RequestConnect("alice", "secret", false);
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(Tunnel), 10000));
+                running.Service.HandleRequest(new IpcRequest { Command = IpcCommands.Disconnect }, null);
+                Thread.Sleep(1000);
+                AssertState(VpnStates.Disconnected, running.Service.HandleRequest(new IpcRequest { Command = IpcCommands.GetStatus }, null));
+                Assert.False(File.Exists(Tunnel));
+                Assert.Null(Registry.LocalMachine.OpenSubKey(RunningService.NrptRuleKey));
+            }
+        }
+
+        [Fact]
         public void DroppedTunnelIsRedialedOnlyWithAutoReconnect()
         {
             using (new RunningService())
@@ -103,6 +119,14 @@ namespace GarnoRio.Tests
                 AssertState(VpnStates.Failed, failed);
                 Assert.Contains("691", failed.Detail);
             }
+        }
+
+        [Fact]
+        public void PipeReadStopsAtALineTooLongForAMessage()
+        {
+            var stream = new MemoryStream(new byte[4 * PipeProtocol.MaxLineBytes]);
+            Assert.Throws<InvalidDataException>(() => PipeProtocol.Read<IpcRequest>(stream));
+            Assert.True(stream.Position <= PipeProtocol.MaxLineBytes + 1);
         }
 
         [Fact]
