@@ -8,7 +8,7 @@ using System.Security.Principal;
 namespace GarnoRio.Service
 {
     /// <summary>
-    /// DataContract for %PROGRAMDATA%\ACS\VPN\config.json. Empty strings mean "not configured".
+    /// DataContract for %PROGRAMDATA%\RALNONO\VPN\config.json. Empty strings mean "not configured".
     /// </summary>
     [DataContract]
     internal sealed class MachineConfig

@@ -28,7 +28,7 @@ namespace GarnoRio.Service
         }
 
         /// <summary>
-        /// Returns true if the all-user phonebook already has an GarnoRio entry.
+        /// Returns true if the all-user phonebook already has a GarnoRio entry.
         /// </summary>
         public static bool EntryExists()
         {
