@@ -294,7 +294,7 @@ namespace GarnoRio.Ipc
                 {
                     _pipe.RunAsClient(() =>
                     {
-                        using (var identity = System.Security.Principal.WindowsIdentity.GetCurrent())
+                        using (var identity = WindowsIdentity.GetCurrent())
                         {
                             isAdmin = AuthUtil.IsAdministrator(identity);
                         }

@@ -31,7 +31,7 @@ namespace GarnoRio.Service
         {
             get
             {
-                return System.IO.Path.Combine(
+                return Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                     "RALNONO", "VPN");
             }
@@ -42,7 +42,7 @@ namespace GarnoRio.Service
         /// </summary>
         public static string ConfigPath
         {
-            get { return System.IO.Path.Combine(ConfigDirectory, "config.json"); }
+            get { return Path.Combine(ConfigDirectory, "config.json"); }
         }
 
         /// <summary>
