@@ -9,10 +9,7 @@ namespace GarnoRio.Service
     /// </summary>
     internal static class NrptManager
     {
-        private static string RuleKeyPath
-        {
-            get { return @"SYSTEM\CurrentControlSet\Services\Dnscache\Parameters\DnsPolicyConfig\{A05C9E11-7C3A-4D2B-9F6E-AC5C1D0F0001}"; }
-        }
+        private const string RuleKeyPath = PolicyConfigPath + @"\{A05C9E11-7C3A-4D2B-9F6E-AC5C1D0F0001}";
 
         private const string PolicyConfigPath = @"SYSTEM\CurrentControlSet\Services\Dnscache\Parameters\DnsPolicyConfig";
 
