@@ -144,7 +144,7 @@ namespace GarnoRio.Service
                     lock (_sync)
                     {
                         current = attempt == _attempt;
-                        idle = _state == VpnStates.Disconnected || _state == VpnStates.Failed;
+                        idle = IsIdle;
                     }
                     if (current)
                     {
@@ -182,7 +182,7 @@ namespace GarnoRio.Service
             {
                 // A dial of ours in flight reports for itself.
                 bool idle;
-                lock (_sync) idle = _state == VpnStates.Disconnected || _state == VpnStates.Failed;
+                lock (_sync) idle = IsIdle;
                 if (idle) SetState(VpnStates.Connected);
                 return;
             }
@@ -261,6 +261,12 @@ namespace GarnoRio.Service
         private static IpcMessage ConfigMessage(MachineConfig config)
         {
             return IpcMessage.Config(config.RouteCidr, config.DnsServer, config.DnsSuffix, config.UseWindowsCredentialsForResources);
+        }
+
+        /// <summary>No tunnel of ours is up or on its way (Disconnected or Failed); read under _sync.</summary>
+        private bool IsIdle
+        {
+            get { return _state == VpnStates.Disconnected || _state == VpnStates.Failed; }
         }
 
         /// <summary>Records the new state and tells every client.</summary>
